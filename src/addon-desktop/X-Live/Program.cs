@@ -164,7 +164,7 @@ namespace XLiveShell
             else
             {
                 // ссылки x-live остаются внутри окна, без лишнего окна
-                e.NewWindow = (CoreWebView2)sender;
+                ((CoreWebView2)sender).Navigate(e.Uri);
                 e.Handled = true;
             }
             d.Complete();
