@@ -122,9 +122,9 @@ namespace XLiveShell
             if (e.PermissionKind == CoreWebView2PermissionKind.Microphone ||
                 e.PermissionKind == CoreWebView2PermissionKind.Camera)
             {
-                CoreWebView2Deferral d = e.GetDeferral();
+                CoreWebView2Deferral deferral = e.GetDeferral();
                 e.State = CoreWebView2PermissionState.Allow;
-                d.Complete();
+                deferral.Complete();
             }
         }
 
@@ -146,7 +146,7 @@ namespace XLiveShell
 
         private void OnNewWindow(object sender, CoreWebView2NewWindowRequestedEventArgs e)
         {
-            CoreWebView2Deferral d = e.GetDeferral();
+            CoreWebView2Deferral deferral = e.GetDeferral();
             if (!AppConfig.SameSite(url, e.Uri))
             {
                 // внешние ссылки открываем в обычном браузере
@@ -167,7 +167,7 @@ namespace XLiveShell
                 ((CoreWebView2)sender).Navigate(e.Uri);
                 e.Handled = true;
             }
-            d.Complete();
+            deferral.Complete();
         }
 
         private void OnKeyDown(object sender, KeyEventArgs e)
@@ -324,9 +324,9 @@ namespace XLiveShell
         {
             try
             {
-                string a = new Uri(home).Host;
-                string b = new Uri(target).Host;
-                return String.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+                string homeHost = new Uri(home).Host;
+                string targetHost = new Uri(target).Host;
+                return String.Equals(homeHost, targetHost, StringComparison.OrdinalIgnoreCase);
             }
             catch { return true; }
         }
